@@ -144,10 +144,8 @@ namespace PluginLib.Tests
         }
 
         [Theory]
-        [InlineData("os_ver", true)]
-        [InlineData("batt_num_wmi", true)]
+        [InlineData("pnp_device", true)]
         [InlineData("file_date", false)]
-        [InlineData("reg_string", false)]
         public void MachDependsNeedsPathUnlessTargetIsOfTheMachine(string sTarget, bool bValid)
         {
             List<string> listLogged = new List<string>();
