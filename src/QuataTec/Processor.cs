@@ -170,8 +170,11 @@ namespace QuataTec
                 // Read pubDate
                 ReadPubDate();
 
-                // Read channel nodes
-                m_xread.ReadToFollowing(S_XML_CHANNEL);
+                // Read channel nodes; a pubDate inside the channel (rss/channel/pubDate text, depth 3) leaves us in it already
+                if (m_xread.Depth < 3)
+                {
+                    m_xread.ReadToFollowing(S_XML_CHANNEL);
+                }
 
                 bool bDone = false;
                 while (!bDone && ReadXmlNode()) // Processes child elements

@@ -39,10 +39,11 @@ namespace PluginLib.Tests
                 "</tsu:depends_op><tsu:depends_data>6.1</tsu:depends_data>" + sPath);
         }
 
-        private static string Feed(string sItems)
+        private static string Feed(string sItems, bool bPubDateInChannel = false)
         {
-            return "<?xml version=\"1.0\"?><rss xmlns:tsu=\"urn:tsu\"><pubDate>Tue, 01 Dec 2026 10:00:00 GMT</pubDate>" +
-                "<channel>" + sItems + "</channel></rss>";
+            string sPubDate = "<pubDate>Tue, 01 Dec 2026 10:00:00 GMT</pubDate>";
+            return "<?xml version=\"1.0\"?><rss xmlns:tsu=\"urn:tsu\">" +
+                (bPubDateInChannel ? "<channel><title>TSU</title>" + sPubDate : sPubDate + "<channel>") + sItems + "</channel></rss>";
         }
 
         private static Processor Read(string sItems, List<string> listLogged, Processor.InterestedInItem dlgInterested = null)
@@ -71,17 +72,18 @@ namespace PluginLib.Tests
             Item("news", "<tsu:data_id>N1</tsu:data_id>");
 
         [Theory]
-        [InlineData(false)]
-        [InlineData(true)]
-        public void ReadsFeedKeepsValidItemsAndLogsBadOnes(bool bFromFile)
+        [InlineData(false, false)]
+        [InlineData(true, false)]
+        [InlineData(false, true)]
+        public void ReadsFeedKeepsValidItemsAndLogsBadOnes(bool bFromFile, bool bPubDateInChannel)
         {
             List<string> listLogged = new List<string>();
             Processor processor = new Processor();
             processor.EventLoggerCallback = (nSeverity, sError) => listLogged.Add(nSeverity + " " + sError);
 
             string sFile = Path.GetTempFileName();
-            File.WriteAllText(sFile, Feed(S_ITEMS));
-            Assert.True(bFromFile ? processor.CreateXmlFileReader(sFile) : processor.CreateXmlReader(Feed(S_ITEMS)));
+            File.WriteAllText(sFile, Feed(S_ITEMS, bPubDateInChannel));
+            Assert.True(bFromFile ? processor.CreateXmlFileReader(sFile) : processor.CreateXmlReader(Feed(S_ITEMS, bPubDateInChannel)));
             Assert.True(processor.ReadXmlData());
             processor.CloseXmlReader();
             File.Delete(sFile);
