@@ -216,7 +216,7 @@ namespace QuataTec
             {
                 ushort nPriority = UInt16.Parse(sValue);
 
-                if (nPriority > N_MAX_DEPENDS)
+                if (nPriority > N_MAX_PRIORITY)
                 {
                     throw new ArgumentException("Invalid priority: " + sValue);
                 }
@@ -245,13 +245,13 @@ namespace QuataTec
             {
                 case "yes":
                 {
-                    m_bRebootReq = new bool?(true);
+                    m_bRebootReq = true;
                     break;
                 }
 
                 case "no":
                 {
-                    m_bRebootReq = new bool?(false);
+                    m_bRebootReq = false;
                     break;
                 }
 
