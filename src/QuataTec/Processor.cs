@@ -5,7 +5,6 @@ namespace QuataTec
     using System.Diagnostics;
     using System.IO;
     using System.Xml;
-    using System.Xml.Schema;
 
     using PluginLib;
 
