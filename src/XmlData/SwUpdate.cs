@@ -355,7 +355,7 @@ namespace QuataTec
             }
             catch (Exception e)
             {
-                tsTracer.TraceEvent(System.Diagnostics.TraceEventType.Error, 0, "[Validate] {0}", e);
+                tsTracer.TraceEvent(TraceEventType.Error, 0, "[Validate] {0}", e);
                 String sError = String.Format("Bad Software Update data item, error [{0}]", e.Message);
                 m_listErrors.AddLast(sError);
             }
